@@ -60,7 +60,7 @@ namespace Tests
 
         /// <summary>
         /// Runs the action while a timer closes each dialog that opens over it, answering with
-        /// the given result; returns the captions of the dialogs that were closed.
+        /// the given result; returns the texts of the dialogs that were closed.
         /// </summary>
         public static List<string> CloseDialogs(Action action, DialogResult answer = DialogResult.OK)
         {
@@ -76,7 +76,8 @@ namespace Tests
                     {
                         if (!before.Contains(form) && form.Modal)
                         {
-                            closed.Add(form.Text);
+                            FieldInfo message = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                            closed.Add(message != null ? (string)message.GetValue(form) : form.Text);
                             form.DialogResult = answer;
                         }
                     }

@@ -702,7 +702,7 @@ namespace AllaTor
 
                     // Only the exact reply "OK" counts as success. Any other reply, or an
                     // exception, leads to the same "may have been installed" message.
-                    if (myService.Ping("YOUR_PING_KEY") == "OK")
+                    if (myService.Ping("##13hYq") == "OK")
                     {
                         // Installation successful
                         this.labelSite.Visible = false;
