@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -71,6 +72,25 @@ namespace Tests
             {
                 RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).DeleteSubKeyTree(UninstallKey);
             }
+        }
+
+        [Theory]
+        [InlineData(true, "Current version (1.0.0.0) will be patched to the new version (1.0.0.1)")]
+        [InlineData(false, "Den nuvarande installationsmappen för EconExact måste väljas.")]
+        public void ActivationAsksForAFolderThatHoldsBothPrograms(bool withServer, string shown)
+        {
+            string install = Install("1.0.0.0", "language=en");
+            if (!withServer) File.Delete(Path.Combine(install, "EEsrv.exe"));
+            EkonomiPatch.Form1 form = new EkonomiPatch.Form1();
+            Handler(form, "Form1_Load");
+            Set(form, "currentDirectory", Patch("1.0.0.1", "") + @"\");
+            Get<FolderBrowserDialog>(form, "folderBrowserDialog").SelectedPath = install;
+
+            List<string> dialogs = CloseDialogs(() => Handler(form, "Form1_Activated"));
+
+            Assert.Equal(withServer ? 1 : 2, dialogs.Count);
+            Assert.Equal(shown, withServer ? Label(form) : dialogs[1]);
+            Assert.Equal(withServer ? install + @"\" : null, Get<string>(form, "installDirectory"));
         }
 
         [Theory]
