@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -65,14 +66,13 @@ namespace Tests
         public static List<string> CloseDialogs(Action action, DialogResult answer = DialogResult.OK)
         {
             List<string> closed = new List<string>();
-            HashSet<Form> before = new HashSet<Form>();
-            foreach (Form form in Application.OpenForms) before.Add(form);
+            HashSet<Form> before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
 
             using (Timer timer = new Timer { Interval = 200 })
             {
                 timer.Tick += delegate
                 {
-                    foreach (Form form in new List<Form>(OpenForms()))
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                     {
                         if (!before.Contains(form) && form.Modal)
                         {
@@ -87,11 +87,6 @@ namespace Tests
             }
 
             return closed;
-        }
-
-        static IEnumerable<Form> OpenForms()
-        {
-            foreach (Form form in Application.OpenForms) yield return form;
         }
     }
 }
