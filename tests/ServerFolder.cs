@@ -41,7 +41,7 @@ namespace Tests
                 {
                     new User { Name = "boss", Password = "secret", Admin = true },
                     new User { Name = "anna", Password = "pw", Databases = new[] { "Main" } },
-                    new User { Name = "eva", Password = "pw", Databases = new[] { "Archive", "Main" } },
+                    new User { Name = "eva", Password = "pw", Databases = new[] { "Archive", "Main" }, ChangeCustomers = false },
                     new User { Name = "olle", Password = "pw", Databases = new[] { "Archive" } }
                 },
                 Databases =

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using DrabeRo;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
@@ -78,6 +79,7 @@ namespace Tests
             server.Execute("UPDATE Customer SET ListDateTimeFrom = @p0, ListNote = 'Call' WHERE CustomerID = 1", new DateTime(2026, 12, 24, 10, 30, 0));
 
             string[] customer = service.GetCustomer("##j7mN1" + ServerFolder.Key, " Customer.CustomerNumber = '1001'", "Main", "anna", "pw");
+            Assert.Equal(customer, service.GetCustomer("##j7mN1" + ServerFolder.Key, " Customer.Name = 'Alfa Bygg' AND City = 'Lund'", "Main", "anna", "pw"));
 
             Assert.Equal(32, customer.Length);
             Assert.Equal(new[] { "Acme AB", "1", "1", "1001", "556677-1", "Alfa Bygg" }, customer.Take(6));
@@ -93,6 +95,8 @@ namespace Tests
             const string key = "##j7mN1" + ServerFolder.Key;
 
             Assert.Equal(new[] { "##E##NORESULT" }, service.GetCustomer(key, " Customer.CustomerNumber = '9999'", "Main", "anna", "pw"));
+            // Only column = value conditions are taken.
+            Assert.Equal(new[] { "##E##NORESULT" }, service.GetCustomer(key, " Customer.CustomerNumber LIKE '100%'", "Main", "anna", "pw"));
 
             string[] error = service.GetCustomer(key, " NoSuchColumn = 1", "Main", "anna", "pw");
 
@@ -114,6 +118,15 @@ namespace Tests
             Assert.Equal("Malmö", server.Scalar("SELECT City FROM Customer WHERE CustomerID = 1"));
             Assert.Equal("Customer|1|anna|True", server.Scalar("SELECT TableName || '|' || TableID || '|' || UserCreated || '|' || Active FROM History"));
             Assert.Equal("1|City|Lund", server.Scalar("SELECT HistoryID || '|' || ColumnName || '|' || Value FROM HistoryNvarchar30"));
+        }
+
+        [Fact]
+        public void UpdateValueRefusesAUserWithoutTheRightToChangeCustomers()
+        {
+            Assert.Equal("##E##NOACCESS", service.UpdateValue("##bQqW8" + ServerFolder.Key, "1", "City", "Malmö", "Main", "eva", "pw"));
+
+            Assert.Equal("Lund", server.Scalar("SELECT City FROM Customer WHERE CustomerID = 1"));
+            Assert.Equal("0", server.Scalar("SELECT COUNT(*) FROM History"));
         }
 
         [Fact]
@@ -196,6 +209,22 @@ namespace Tests
         {
             Assert.Equal(new[] { answer }, service.GetAllCustomerGroups("##KB01t" + ServerFolder.Key, database, userName, password));
             Assert.Equal(answer, service.CheckForNewCommand("##L34q0" + ServerFolder.Key, database, userName, password));
+        }
+
+        [Fact]
+        public void MethodsAnswerWhenTheRegistryNamesNoServerFolder()
+        {
+            // The key that Service1 opens, as it opens it: Mono keeps one per name in the process.
+            RegistryKey install = Registry.ClassesRoot.OpenSubKey("TeldeLio.Install\\", true);
+            install.DeleteValue("Folder");
+            try
+            {
+                Assert.Equal("WRONGKEY", service.TestUser("##6gBz9" + ServerFolder.Key, "Main", "anna", "pw"));
+            }
+            finally
+            {
+                install.SetValue("Folder", server.Folder);
+            }
         }
 
         [Theory]

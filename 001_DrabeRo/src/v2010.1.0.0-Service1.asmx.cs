@@ -10,6 +10,7 @@ using System.IO;
 using Microsoft.Win32;
 using System.Threading;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 
 namespace DrabeRo
@@ -253,8 +254,8 @@ namespace DrabeRo
             }
         }
 
-        private Users[] user;
-        private DatabaseConnections[] databaseConnection;
+        private Users[] user = new Users[0];
+        private DatabaseConnections[] databaseConnection = new DatabaseConnections[0];
         private Backups[] backup;
 
         private string strHistorySqlQuery = "";
@@ -452,7 +453,7 @@ namespace DrabeRo
                             }
                             else
                             {
-                                GetSimpleStringArray("##E##NORESULT");
+                                return GetSimpleStringArray("##E##NORESULT");
                             }
                         }
                         catch (SqlException exception)
@@ -493,6 +494,11 @@ namespace DrabeRo
             {
                 if (stringBuffer == "OK")
                 {
+                    foreach (Users userBuffer in user)
+                    {
+                        if (userBuffer.UserName.ToLower() == (userName ?? "").ToLower() && userBuffer.Admin == false && userBuffer.CustomerSaveChanges == UserAccess.None) return "##E##NOACCESS";
+                    }
+
                     foreach (DatabaseConnections connection in databaseConnection)
                     {
                         if (connection.Name == database)
@@ -588,6 +594,21 @@ namespace DrabeRo
                             SqlCommand sqlCommand = new SqlCommand();
                             sqlCommand.Connection = sqlDatabase;
                             sqlCommand.CommandType = CommandType.Text;
+
+                            // The client's condition is read as column = value pairs joined by AND;
+                            // each value goes to the database as a parameter.
+                            string pair = @"(?<table>\w+\.|)(?<column>\w+)\s*=\s*(?<value>'(?:[^']|'')*'|[-\w.]+)";
+                            Match condition = Regex.Match(sqlString ?? "", @"^\s*" + pair + @"(?:\s+AND\s+" + pair + @")*\s*$", RegexOptions.IgnoreCase);
+                            if (condition.Success == false) return GetSimpleStringArray("##E##NORESULT");
+                            string conditionText = "";
+                            for (int i = 0; i < condition.Groups["column"].Captures.Count; i++)
+                            {
+                                string value = condition.Groups["value"].Captures[i].Value;
+                                if (value.StartsWith("'")) value = value.Substring(1, value.Length - 2).Replace("''", "'");
+                                conditionText += (i == 0 ? " " : " AND ") + condition.Groups["table"].Captures[i].Value + QuoteSqlName(condition.Groups["column"].Captures[i].Value) + " = @Value" + i;
+                                sqlCommand.Parameters.AddWithValue("@Value" + i, value);
+                            }
+
                             string strText = "";
                             strText = "SELECT " +
                                             "Company.Name AS 'CompanyName'," + 
@@ -643,7 +664,7 @@ namespace DrabeRo
                                         " FROM Customer, Company" +
                                         " WHERE" +
                                             " Customer.CompanyID = Company.CompanyID AND" +
-                                            sqlString;
+                                            conditionText;
                             sqlCommand.CommandText = strText;
                             sqlDatabase.Open();
                             SqlDataReader sqlReader = sqlCommand.ExecuteReader();
@@ -988,9 +1009,10 @@ namespace DrabeRo
 
             for (int timeOut = 0; timeOut < 8; timeOut++)
             {
+                FileStream fileStream = null;
                 try
                 {
-                    FileStream fileStream = new FileStream(directory + "EEsrvset.bin", FileMode.Open);
+                    fileStream = new FileStream(directory + "EEsrvset.bin", FileMode.Open);
                     BinaryReader readBinary = new BinaryReader(fileStream);
 
                     string encryptedVersion = readBinary.ReadString();
@@ -1201,6 +1223,7 @@ namespace DrabeRo
                 }
                 catch (Exception)
                 {
+                    if (fileStream != null) fileStream.Close();
                     System.Threading.Thread.Sleep(500);
                 }
             }
@@ -1216,9 +1239,10 @@ namespace DrabeRo
 
             for (int timeOut = 0; timeOut < 5; timeOut++)
             {
+                FileStream fileStream = null;
                 try
                 {
-                    FileStream fileStream = new FileStream(directory + "Usdk.bin", FileMode.Open);
+                    fileStream = new FileStream(directory + "Usdk.bin", FileMode.Open);
                     BinaryReader readBinary = new BinaryReader(fileStream);
 
                     readBinary.ReadString();
@@ -1229,6 +1253,7 @@ namespace DrabeRo
                 }
                 catch (Exception)
                 {
+                    if (fileStream != null) fileStream.Close();
                     System.Threading.Thread.Sleep(200);
                 }
             }
@@ -1243,9 +1268,10 @@ namespace DrabeRo
 
             for (int timeOut = 0; timeOut < 2; timeOut++)
             {
+                FileStream fileStream = null;
                 try
                 {
-                    FileStream fileStream = new FileStream(directory + "EEset_Simple.bin", FileMode.Open);
+                    fileStream = new FileStream(directory + "EEset_Simple.bin", FileMode.Open);
                     BinaryReader readBinary = new BinaryReader(fileStream);
 
                     string encryptedVersion = readBinary.ReadString();
@@ -1266,6 +1292,7 @@ namespace DrabeRo
                 }
                 catch (Exception)
                 {
+                    if (fileStream != null) fileStream.Close();
                     System.Threading.Thread.Sleep(200);
                 }
             }
@@ -1841,14 +1868,15 @@ namespace DrabeRo
 
         bool SaveErrorLogEntry(DateTime dateTime, string internalError, string exceptionError)
         {
-            if (string.IsNullOrEmpty(mainDirectory)) mainDirectory = GetMainDirectory();
+            if (mainDirectory == null) mainDirectory = GetMainDirectory();
             string directory = mainDirectory + "\\BIN\\";
 
             for (int timeOut = 0; timeOut < 3; timeOut++)
             {
+                FileStream fileStream = null;
                 try
                 {
-                    FileStream fileStream = new FileStream(directory + "ErrorLog.bin", FileMode.Append);
+                    fileStream = new FileStream(directory + "ErrorLog.bin", FileMode.Append);
                     BinaryWriter writeBinary = new BinaryWriter(fileStream);
 
                     writeBinary.Write(dateTime.ToString());
@@ -1860,6 +1888,7 @@ namespace DrabeRo
                 }
                 catch (Exception)
                 {
+                    try { if (fileStream != null) fileStream.Close(); } catch (Exception) { }
                     System.Threading.Thread.Sleep(200);
                 }
             }
@@ -1881,6 +1910,8 @@ namespace DrabeRo
             }
             catch (Exception exception)
             {
+                // Marks the folder as looked up, so that the log entry does not look it up again.
+                mainDirectory = "";
                 SaveErrorLogEntry(DateTime.Now, "Web Service", exception.Message);
             }
 

@@ -6,9 +6,10 @@
 //
 //   mono ServerSettings.exe SERVERFOLDER [key:KEY] [culture:NAME] [database:NAME:FILE]
 //       [hidden:NAME:FILE] [admin:USER:PASSWORD] [user:USER:PASSWORD:DATABASE1,DATABASE2]
+//       [reader:USER:PASSWORD:DATABASE1,DATABASE2]
 //
-// database: is shown in the client, hidden: is not; admin: may use every database, user: the
-// ones listed.
+// database: is shown in the client, hidden: is not; admin: may use every database, user: and
+// reader: the ones listed. user: may read and change customers, reader: may only read them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +24,7 @@ namespace ServerSettings
         public string Password = "";
         public bool Admin;
         public string[] Databases = new string[0];
+        public bool ChangeCustomers = true;
     }
 
     public class Database
@@ -44,7 +46,7 @@ namespace ServerSettings
         {
             if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: ServerSettings.exe SERVERFOLDER [key:KEY] [culture:NAME] [database:NAME:FILE] [hidden:NAME:FILE] [admin:USER:PASSWORD] [user:USER:PASSWORD:DATABASES]");
+                Console.Error.WriteLine("usage: ServerSettings.exe SERVERFOLDER [key:KEY] [culture:NAME] [database:NAME:FILE] [hidden:NAME:FILE] [admin:USER:PASSWORD] [user:USER:PASSWORD:DATABASES] [reader:USER:PASSWORD:DATABASES]");
                 return 2;
             }
 
@@ -56,7 +58,7 @@ namespace ServerSettings
                 else if (part[0] == "culture") settings.Culture = part[1];
                 else if (part[0] == "database" || part[0] == "hidden") settings.Databases.Add(new Database { Name = part[1], FileName = part[2], ShowInClient = part[0] == "database" });
                 else if (part[0] == "admin") settings.Users.Add(new User { Name = part[1], Password = part[2], Admin = true });
-                else if (part[0] == "user") settings.Users.Add(new User { Name = part[1], Password = part[2], Databases = part.Length > 3 ? part[3].Split(',') : new string[0] });
+                else if (part[0] == "user" || part[0] == "reader") settings.Users.Add(new User { Name = part[1], Password = part[2], Databases = part.Length > 3 ? part[3].Split(',') : new string[0], ChangeCustomers = part[0] == "user" });
                 else
                 {
                     Console.Error.WriteLine("unknown value: " + args[i]);
@@ -123,12 +125,13 @@ namespace ServerSettings
 
                 // Customer, template, order, bill, payment, verification, company and ticket
                 // rights (read, save new, save changes, delete), with the maximum number of search
-                // results after customer, order, bill and payment; then document and offer.
+                // results after customer, order, bill and payment; then document and offer. Only the
+                // customer rights are given: full, or read only.
                 int accessBlocks = 8 + (version >= 2 ? 1 : 0) + (version >= 15 ? 1 : 0);
                 int[] blocksWithMaximum = { 0, 2, 3, 4, 8, 9 };
                 for (int block = 0; block < accessBlocks; block++)
                 {
-                    for (int right = 0; right < 4; right++) writer.Write(Encrypt("0"));
+                    for (int right = 0; right < 4; right++) writer.Write(Encrypt(block == 0 && (right == 0 || user.ChangeCustomers) ? "2" : "0"));
                     if (Array.IndexOf(blocksWithMaximum, block) >= 0) writer.Write(Encrypt("1"));
                 }
 
