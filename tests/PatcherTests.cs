@@ -91,6 +91,8 @@ namespace Tests
             Assert.Equal(withServer ? 1 : 2, dialogs.Count);
             Assert.Equal(shown, withServer ? Label(form) : dialogs[1]);
             Assert.Equal(withServer ? install + @"\" : null, Get<string>(form, "installDirectory"));
+            // Refused, it stops there: Patch stays disabled.
+            Assert.Equal(withServer, PatchEnabled(form));
         }
 
         [Theory]

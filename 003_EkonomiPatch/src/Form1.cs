@@ -186,6 +186,7 @@ namespace EkonomiPatch
                         {
                             MessageBox.Show(errMessage, "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                             this.Close();
+                            return;
                         }
                         else
                         {
@@ -198,12 +199,14 @@ namespace EkonomiPatch
                     {
                         MessageBox.Show(errMessage, "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         this.Close();
+                        return;
                     }
                 }
                 else
                 {
                     MessageBox.Show(errMessage, "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     this.Close();
+                    return;
                 }
             }
 
@@ -379,6 +382,7 @@ namespace EkonomiPatch
             try
             {
                 System.Threading.Mutex mutex = System.Threading.Mutex.OpenExisting("EconExact_C1");
+                mutex.Close();
             }
             catch (Exception)
             {
@@ -388,6 +392,7 @@ namespace EkonomiPatch
             try
             {
                 System.Threading.Mutex mutex = System.Threading.Mutex.OpenExisting("EconExact_S1");
+                mutex.Close();
             }
             catch (Exception)
             {
@@ -490,7 +495,7 @@ namespace EkonomiPatch
             string[] ekonomiVersjonSplit = ekonomiVersjon.Split('.');
             string[] patchVersjonSplit = patchVersjon.Split('.');
 
-            int[] ekonomiEnkelNummer = new int[ekonomiVersjon.Length];
+            int[] ekonomiEnkelNummer = new int[ekonomiVersjonSplit.Length];
             int[] patchEnkelNummer = new int[patchVersjonSplit.Length];
 
             if (ekonomiVersjonSplit.Length == 4 && patchVersjonSplit.Length == 4)
@@ -505,6 +510,8 @@ namespace EkonomiPatch
                 }
                 catch (Exception)
                 {
+                    // A part that is not a number leaves the versions uncompared.
+                    ekonomiEnkelNummer = new int[0];
                 }
             }
 
@@ -584,8 +591,8 @@ namespace EkonomiPatch
                         this.labelInstall.Text = "Nuvarande version (" + ekonomiVersjon + ") kommer att patchas till den nya versionen (" + patchVersjon + ")";
                     }
                 }
-                ProcessStop();
             }
+            ProcessStop();
         }
 
         private void DisablePatching()
