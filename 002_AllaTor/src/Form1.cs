@@ -675,6 +675,7 @@ namespace AllaTor
             {
                 // Any exception from the appcmd steps, for example from starting the process, ends
                 // the install here before the test and the log.
+                this.Cursor = Cursors.Default;
                 MessageBox.Show(err.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -948,7 +949,7 @@ namespace AllaTor
 
             // Only standard output is captured. Text written to standard error is not part of what
             // the "error" and "duplicate" checks see.
-            return process.StandardOutput.ReadToEnd();
+            using (process) return process.StandardOutput.ReadToEnd();
         }
 
         /// <summary>
